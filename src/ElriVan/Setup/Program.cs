@@ -19,7 +19,7 @@ internal static class Program
             {
                 // An empty Progress instance discards reports because no handler is attached; the
                 // exit code is 1 on any exception, 0 otherwise.
-                new Installer(new Progress<(int, string)>()).Uninstall(deleteData: false);
+                new Installer(new Progress<(int, string)>()).Uninstall(removeData: false);
                 return 0;
             }
             catch (Exception ex)
