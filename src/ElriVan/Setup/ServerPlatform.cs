@@ -9,7 +9,12 @@ namespace ElriVan.Setup;
 sealed record ServerPlatform(
     Version Version, string File, string Sha256, string Signature, long SizeBytes)
 {
-    public const string UpdatesBaseUrl = "https://downloads.example/updates";
+    /// <summary>
+    /// ELRIVAN_UPDATES_URL points the installer at another updates server, such as one on this
+    /// machine.
+    /// </summary>
+    public static string UpdatesBaseUrl =>
+        Environment.GetEnvironmentVariable("ELRIVAN_UPDATES_URL") ?? "https://downloads.example/updates";
 
     /// <summary>
     /// The client has no timeout of its own; each call supplies its limit through a cancellation
