@@ -128,10 +128,7 @@ sealed class SetupWindow : Window
             _running = null;
         }
 
-        ExitCode = 0;
-        var done = SetupControls.Primary("Закрыть");
-        done.Click += (_, _) => Close();
-        _content.Children.Add(Buttons(done));
+        _content.Children.Add(Finished());
     }
 
     private void ShowUninstall(string? error)
@@ -171,10 +168,17 @@ sealed class SetupWindow : Window
             _close.IsEnabled = true;
         }
 
+        Show(Heading(Title), Line("ElriVan удалена.", SetupControls.Text), Finished());
+    }
+
+    /// <summary>Marks the job done (ExitCode 0) and gives the button that closes the window.</summary>
+    private StackPanel Finished()
+    {
         ExitCode = 0;
-        var done = SetupControls.Primary("Закрыть");
-        done.Click += (_, _) => Close();
-        Show(Heading(Title), Line("ElriVan удалена.", SetupControls.Text), Buttons(done));
+        var close = SetupControls.Primary("Закрыть");
+        close.Click += (_, _) => Close();
+
+        return Buttons(close);
     }
 
     /// <summary>Starts the installed program on its profile when payload.json asks for it.</summary>
