@@ -52,7 +52,7 @@ sealed record ServerPlatform(
                 $"{UpdatesBaseUrl}/manifest.json?t={DateTime.UtcNow.Ticks}", timeout.Token);
             using JsonDocument doc = JsonDocument.Parse(Encoding.UTF8.GetString(bytes));
             JsonElement root = doc.RootElement;
-            string Get(string name) => root.TryGetProperty(name, out JsonElement v) ? v.GetString() ?? "" : "";
+            string Get(string name) => root.TryGetProperty(name, out JsonElement v) && v.ValueKind == JsonValueKind.String ? v.GetString()! : "";
 
             // A missing or non-string property reads as empty, so a bad version or empty file name
             // yields null rather than an exception.
@@ -60,7 +60,7 @@ sealed record ServerPlatform(
                 return null;
             // A missing or non-integer size becomes 0, which the progress callback treats as
             // unknown.
-            long size = root.TryGetProperty("sizeBytes", out JsonElement s) && s.TryGetInt64(out long n) ? n : 0;
+            long size = root.TryGetProperty("sizeBytes", out JsonElement s) && s.ValueKind == JsonValueKind.Number && s.TryGetInt64(out long n) ? n : 0;
             // An undefined build number is -1 in Version, so it is clamped to 0; revision is
             // dropped. Example: "2.4" becomes 2.4.0.
             return new ServerPlatform(new Version(v.Major, v.Minor, Math.Max(0, v.Build)),

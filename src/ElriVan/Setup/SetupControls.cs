@@ -34,10 +34,10 @@ static class SetupControls
             Content = "✕", Width = 30, Height = 30, FontSize = 13,
             Foreground = Brush(Muted), Background = Brushes.Transparent,
             Cursor = Cursors.Hand, Focusable = false,
-            Template = RoundTemplate(15, "#00000000"),
+            Template = RoundTemplate(15, Raised),
         };
-        // Background is swapped in code because the round template's hover fill is fully
-        // transparent for this button.
+        // Background is swapped in code as well; the round template's hover fill is the same
+        // raised colour, so the trigger shows it.
         button.MouseEnter += (_, _) => button.Background = Brush(Raised);
         button.MouseLeave += (_, _) => button.Background = Brushes.Transparent;
         return button;

@@ -106,6 +106,8 @@ internal static class ResumableDownload
                     have += read;
                     progress?.Invoke(have, total);
                 }
+                // Close the part file before the move: it is open unshared, so Windows refuses to move it.
+                await file.DisposeAsync();
 
                 // Truncated download: the .part file is only moved into place once the bytes received match the advertised total.
                 if (total > 0 && have != total)
