@@ -49,18 +49,17 @@ internal sealed class Installer
         await Task.Yield();
         token.ThrowIfCancellationRequested();
 
-        var (installedDir, registryVersionString, registryHash) = RegistrySetup.ReadInstall();
+        var (installedDir, registryVersion, registryHash) = RegistrySetup.ReadInstall();
         var alreadyInstalled = installedDir is not null && Directory.Exists(installedDir);
 
         // The version found in the installed files wins over a stale registry version.
         var bundledAppVersion = Version.TryParse(config.AppVersion, out var parsedBundled) ? parsedBundled : new Version(1, 0, 0);
-        var registryVersion = alreadyInstalled ? InstalledFileVersion(installedDir!) : null;
-        // Despite its name, registryVersion holds the version read from the files; it wins when
-        // the registry has none or an older one.
-        var installedVersion = registryVersion is not null && (registryVersionString is null
-                                                               || registryVersion > registryVersionString)
-            ? registryVersion
-            : registryVersionString;
+        var fileVersion = alreadyInstalled ? InstalledFileVersion(installedDir!) : null;
+        // The file version wins when the registry has none or an older one.
+        var installedVersion = fileVersion is not null && (registryVersion is null
+                                                           || fileVersion > registryVersion)
+            ? fileVersion
+            : registryVersion;
         var upgradeAvailable = installedVersion is null || installedVersion < bundledAppVersion;
         // Same version but a different package hash still reinstalls, so a rebuilt release with an
         // unchanged number replaces the old files.
@@ -103,7 +102,7 @@ internal sealed class Installer
         }
 
         // Version and hash written to the registry at the end of this run.
-        var resolvedAppHash = needsAppInstall ? bundledAppVersion.ToString(3) : installedVersion is null ? bundledAppVersion.ToString(3) : installedVersion.ToString(3);
+        var resolvedVersion = needsAppInstall ? bundledAppVersion.ToString(3) : installedVersion is null ? bundledAppVersion.ToString(3) : installedVersion.ToString(3);
         // Keep the recorded hash when the program files are left untouched, so the record still
         // describes what is on disk.
         var resolvedHash = needsAppInstall
@@ -190,9 +189,9 @@ internal sealed class Installer
 
         // Written only after files and profile are in place, so a failed run never records a
         // version it did not install.
-        RegistrySetup.WriteInstall(InstallPaths.ProgramDir, resolvedAppHash, resolvedHash);
+        RegistrySetup.WriteInstall(InstallPaths.ProgramDir, resolvedVersion, resolvedHash);
 
-        RegistrySetup.WriteUninstallEntry(InstallPaths.ProgramDir, resolvedAppHash, InstallPaths.UninstallerExe);
+        RegistrySetup.WriteUninstallEntry(InstallPaths.ProgramDir, resolvedVersion, InstallPaths.UninstallerExe);
         // After the uninstall entry, which already points at the uninstaller path this call fills.
         EnsureUninstaller();
 
