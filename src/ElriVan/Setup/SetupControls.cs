@@ -52,7 +52,7 @@ static class SetupControls
         Content = text,
         Height = 44,
         FontSize = 14,
-        FontWeight = bold ? System.Windows.FontWeights.SemiBold : FontWeights.Normal,
+        FontWeight = bold ? FontWeights.SemiBold : FontWeights.Normal,
         Foreground = Brush(Text),
         Background = Brush(fill),
         BorderBrush = border is null ? Brushes.Transparent : Brush(border),
@@ -97,26 +97,25 @@ static class SetupControls
     /// <summary>A dark option row with a red check mark.</summary>
     public static CheckBox Check(string text)
     {
-        // Colours are written literally here because this string is not interpolated.
-        const string xaml =
-            """
+        string xaml =
+            $$"""
             <ControlTemplate TargetType='CheckBox'
                 xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation'
                 xmlns:x='http://schemas.microsoft.com/winfx/2006/xaml'>
                 <StackPanel Orientation='Horizontal'>
                   <Border x:Name='box' Width='18' Height='18' CornerRadius='5'
-                          Background='#343434' BorderBrush='#5A5A5A' BorderThickness='1'
+                          Background='{{Control}}' BorderBrush='#5A5A5A' BorderThickness='1'
                           VerticalAlignment='Center' SnapsToDevicePixels='True'>
                     <Path x:Name='tick' Width='10' Height='10' Stretch='Uniform' Visibility='Collapsed'
-                          Data='M1,5 L4,8 L9,1' Stroke='#FFFFFF' StrokeThickness='2'
+                          Data='M1,5 L4,8 L9,1' Stroke='{{Text}}' StrokeThickness='2'
                           StrokeStartLineCap='Round' StrokeEndLineCap='Round'/>
                   </Border>
                   <ContentPresenter Margin='9,0,0,0' VerticalAlignment='Center'/>
                 </StackPanel>
                 <ControlTemplate.Triggers>
                   <Trigger Property='IsChecked' Value='True'>
-                    <Setter TargetName='box' Property='Background' Value='#FF2D2D'/>
-                    <Setter TargetName='box' Property='BorderBrush' Value='#FF2D2D'/>
+                    <Setter TargetName='box' Property='Background' Value='{{Accent}}'/>
+                    <Setter TargetName='box' Property='BorderBrush' Value='{{Accent}}'/>
                     <Setter TargetName='tick' Property='Visibility' Value='Visible'/>
                   </Trigger>
                   <Trigger Property='IsMouseOver' Value='True'>
