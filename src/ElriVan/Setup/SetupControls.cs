@@ -27,21 +27,16 @@ static class SetupControls
     /// </summary>
     public static Button Neutral(string text) => Build(text, Control, Hover, border: "#7AFF2D2D", bold: false);
 
-    public static Button Close()
+    /// <summary>
+    /// The round template's hover trigger fills the button with the raised colour.
+    /// </summary>
+    public static Button Close() => new()
     {
-        Button button = new()
-        {
-            Content = "✕", Width = 30, Height = 30, FontSize = 13,
-            Foreground = Brush(Muted), Background = Brushes.Transparent,
-            Cursor = Cursors.Hand, Focusable = false,
-            Template = RoundTemplate(15, Raised),
-        };
-        // Background is swapped in code as well; the round template's hover fill is the same
-        // raised colour, so the trigger shows it.
-        button.MouseEnter += (_, _) => button.Background = Brush(Raised);
-        button.MouseLeave += (_, _) => button.Background = Brushes.Transparent;
-        return button;
-    }
+        Content = "✕", Width = 30, Height = 30, FontSize = 13,
+        Foreground = Brush(Muted), Background = Brushes.Transparent,
+        Cursor = Cursors.Hand, Focusable = false,
+        Template = RoundTemplate(15, Raised),
+    };
 
     /// <summary>
     /// Hover colour lives in the template trigger, not in the Background property, so the set
